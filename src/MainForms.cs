@@ -325,7 +325,7 @@ namespace かんたん地積測量図ver1_08
             {
                 if (!IsObjectVisible(obj) || (specificGroupId != -1 && obj.GroupId != specificGroupId)) continue;
 
-                if (obj is CustomEllipse ell && ell.FillPattern != FillPatternType.None && ell.FillColor != Color.Transparent)
+                if (obj is CustomEllipse ell && ell.FillPattern != FillType.None && ell.FillColor != Color.Transparent)
                 {
                     var oldState = g.Save();
                     g.TranslateTransform((float)ell.Pos.X, (float)ell.Pos.Y);
@@ -349,7 +349,7 @@ namespace かんたん地積測量図ver1_08
                         {
                             List<PolyInfo> allPolys = BuildAllPolygons(groupLines);
                             foreach (var poly in allPolys)
-                                if (poly.FillLine.FillPattern != FillPatternType.None && poly.FillLine.FillColor != Color.Transparent)
+                                if (poly.FillLine.FillPattern != FillType.None && poly.FillLine.FillColor != Color.Transparent)
                                 {
                                     using (var brush = CreateBrush(poly.FillLine.FillPattern, poly.FillLine.FillColor, poly.FillLine.FillOpacity))
                                     {
@@ -363,7 +363,7 @@ namespace かんたん地積測量図ver1_08
                         freePolyDone = true;
                         List<PolyInfo> allPolys = BuildAllPolygons(ungroupedFreeLines);
                         foreach (var poly in allPolys)
-                            if (poly.FillLine.FillPattern != FillPatternType.None && poly.FillLine.FillColor != Color.Transparent)
+                            if (poly.FillLine.FillPattern != FillType.None && poly.FillLine.FillColor != Color.Transparent)
                             {
                                 using (var brush = CreateBrush(poly.FillLine.FillPattern, poly.FillLine.FillColor, poly.FillLine.FillOpacity))
                                 {
