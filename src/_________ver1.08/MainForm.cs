@@ -289,6 +289,10 @@ namespace かんたん地積測量図ver1_08
             btnTable.Click += BtnTable_Click;
             btnLayout.Click += (s, e) => { showLayoutFrame = !showLayoutFrame; btnLayout.BackColor = showLayoutFrame ? Color.LightSkyBlue : Color.LightGoldenrodYellow; SaveStateForUndo(true); canvas.Invalidate(); };
             btnClearGroup.Click += BtnClearGroup_Click;
+            btnConvertImage.Click += (s, e) => ShowTrialMessage();
+            btnZoomIn.Click += (s, e) => Canvas_MouseWheel(s, new MouseEventArgs(MouseButtons.None, 0, canvas.Width / 2, canvas.Height / 2, 120));
+            btnZoomOut.Click += (s, e) => Canvas_MouseWheel(s, new MouseEventArgs(MouseButtons.None, 0, canvas.Width / 2, canvas.Height / 2, -120));
+            btnZoomReset.Click += BtnZoomReset_Click;
 
             chkShowGrid.CheckedChanged += (s, e) => canvas.Invalidate();
 
