@@ -117,7 +117,7 @@ namespace かんたん地積測量図ver1_08
                         {
                             if (string.IsNullOrWhiteSpace(line)) continue;
                             string[] p = line.Split('|');
-                            if (p.Length < 2) continue;
+                            if (p.Length < 2 && p[0] != "TABLE_END") continue;
 
                         if (p[0] == "CONFIG") 
                         { 
