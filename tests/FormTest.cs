@@ -35,7 +35,7 @@ public abstract class FormTest : IDisposable
     protected void Tool(string name) => Get<RadioButton>(name).Checked = true;
     protected void Press(string name) => Get<Button>(name).PerformClick();
 
-    // 次に開くモーダルダイアログへの答え: DialogResult か、テキスト欄・ファイル名に入れる文字列
+    // 次に開くモーダルダイアログへの答え: DialogResult か、テキスト欄・ファイル名に順に入れる文字列 ('|' 区切り)
     protected void Answer(params object[] next) { foreach (var a in next) answers.Enqueue(a); }
 
     void AnswerDialog(object sender, EventArgs e)
@@ -43,11 +43,11 @@ public abstract class FormTest : IDisposable
         var dlg = Application.OpenForms.Cast<Form>().LastOrDefault(f => f != form && f.Visible && f.Modal);
         if (dlg == null || answers.Count == 0) return;
         object a = answers.Dequeue();
-        string text = dlg.GetType().GetField("msgbox_text", Any)?.GetValue(dlg) as string;
-        seen.Add(dlg.Text + (text == null ? "" : ":" + text));
-        if (a is DialogResult r) { dlg.DialogResult = r; return; }
         var boxes = Flatten(dlg).Where(c => c is TextBox || (c is ComboBox cb && cb.DropDownStyle == ComboBoxStyle.DropDown)).ToList();
-        var values = (string[])a;
+        string text = dlg.GetType().GetField("msgbox_text", Any)?.GetValue(dlg) as string ?? string.Join("/", boxes.Select(b => b.Text));
+        seen.Add(dlg.Text + ":" + text);
+        if (a is DialogResult r) { dlg.DialogResult = r; return; }
+        var values = ((string)a).Split('|');
         for (int i = 0; i < values.Length; i++) boxes[i].Text = values[i];
         ((Button)dlg.AcceptButton).PerformClick();
     }
@@ -74,6 +74,15 @@ public abstract class FormTest : IDisposable
         Mouse("MouseDown", button, x1, y1);
         Mouse("MouseMove", button, x2, y2);
         Mouse("MouseUp", button, x2, y2);
+    }
+
+    protected double M(double meters) => meters * Get<double>("scale");
+
+    // 三斜作図: 3 回クリックして辺長ダイアログに答える (A=(100,400), B=(400,400), C=(250,200))
+    protected void DrawSansha(string ab, string bc, string ca)
+    {
+        Answer(ab + "|" + bc + "|" + ca);
+        Click(100, 400); Click(400, 400); Click(250, 200);
     }
 
     protected bool Key(Keys keys)

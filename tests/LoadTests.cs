@@ -31,7 +31,7 @@ public class LoadTests : FormTest
             "TABLE_END",
             "SANSHAHIST|S1|20|9.6|96",
             "FUTURE|1|2");
-        Answer(new[] { path }, DialogResult.OK);
+        Answer(path, DialogResult.OK);
         Press("btnLoad");
 
         Assert.Equal("読込完了:図面データを読み込みました。", seen.Last());
