@@ -399,6 +399,7 @@ namespace かんたん地積測量図ver1_08
             canvas.MouseWheel += Canvas_MouseWheel;
             canvas.DoubleClick += Canvas_DoubleClick;
             this.Controls.Add(canvas);
+            canvas.BringToFront();
 
             SaveStateForUndo(true);
             isDirty = false;
