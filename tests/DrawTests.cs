@@ -39,10 +39,7 @@ public class DrawTests : FormTest
     [Fact]
     public void Job3_PolygonClosesWithSideAndAreaTexts()
     {
-        Tool("rbPolygon");
-        Get<CheckBox>("chkSnapGrid").Checked = true;
-        foreach (var (x, y) in new[] { (2, 2), (6, 2), (6, 7), (2, 7) }) Click(M(x), M(y));
-        Click(500, 500, MouseButtons.Right);
+        DrawPolygon();
 
         Assert.Equal(4, All<CustomLine>().Count(l => l.GroupId == 1));
         Assert.Equal(new[] { "4.00m", "4.00m", "5.00m", "5.00m" }, DimTexts);
@@ -92,6 +89,19 @@ public class DrawTests : FormTest
     }
 
     [Fact]
+    public void Job6_ShiftDrawsACircle()
+    {
+        Tool("rbEllipse");
+        Hold(Keys.ShiftKey, true);
+        Answer(DialogResult.OK);
+        Drag(100, 100, 200, 160);
+
+        Assert.Equal("楕円寸法の調整:6.61/6.61", seen.Single());
+        var e = All<CustomEllipse>().Single();
+        Assert.Equal(e.Width, e.Height);
+    }
+
+    [Fact]
     public void Job7_BoundaryMarkSnapsToALineMidpointAndTakesTheSymbolSize()
     {
         Tool("rbAddLine");
@@ -129,7 +139,7 @@ public class DrawTests : FormTest
     [Fact]
     public void Job10_ImageIsPlacedAtHalfSizeWithTheOpacity()
     {
-        string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".png");
+        string path = TempFile("図.png");
         using (var bmp = new Bitmap(40, 20)) bmp.Save(path);
         Tool("rbAddImage");
         Get<TrackBar>("trkOpacity").Value = 60;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -15,7 +16,8 @@ public abstract class FormTest : IDisposable
     protected readonly MainForms form = new MainForms();
     protected readonly List<string> seen = new List<string>();
     readonly Queue<object> answers = new Queue<object>();
-    readonly Timer timer = new Timer { Interval = 30 };
+    readonly Timer timer = new Timer { Interval = 100 };
+    Form opened;
 
     protected FormTest()
     {
@@ -24,7 +26,7 @@ public abstract class FormTest : IDisposable
         form.Show();
     }
 
-    public void Dispose() { timer.Dispose(); form.Dispose(); }
+    public void Dispose() { Hold(Keys.ShiftKey, false); Hold(Keys.ControlKey, false); timer.Dispose(); form.Dispose(); }
 
     protected T Get<T>(string name) => (T)typeof(MainForms).GetField(name, Any).GetValue(form);
     protected void Set(string name, object value) => typeof(MainForms).GetField(name, Any).SetValue(form, value);
@@ -42,6 +44,8 @@ public abstract class FormTest : IDisposable
     {
         var dlg = Application.OpenForms.Cast<Form>().LastOrDefault(f => f != form && f.Visible && f.Modal);
         if (dlg == null || answers.Count == 0) return;
+        // 開いた次の tick で答える (Mono のファイルダイアログは縮小画像を作り終える前に閉じると止まる)
+        if (dlg != opened) { opened = dlg; return; }
         object a = answers.Dequeue();
         var boxes = Flatten(dlg).Where(c => c is TextBox || (c is ComboBox cb && cb.DropDownStyle == ComboBoxStyle.DropDown)).ToList();
         string text = dlg.GetType().GetField("msgbox_text", Any)?.GetValue(dlg) as string ?? string.Join("/", boxes.Select(b => b.Text));
@@ -50,6 +54,14 @@ public abstract class FormTest : IDisposable
         var values = ((string)a).Split('|');
         for (int i = 0; i < values.Length; i++) boxes[i].Text = values[i];
         ((Button)dlg.AcceptButton).PerformClick();
+    }
+
+    // 新しい一時フォルダのファイル名
+    protected static string TempFile(string name)
+    {
+        string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        Directory.CreateDirectory(dir);
+        return Path.Combine(dir, name);
     }
 
     static IEnumerable<Control> Flatten(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Flatten(x)));
@@ -83,6 +95,34 @@ public abstract class FormTest : IDisposable
     {
         Answer(ab + "|" + bc + "|" + ca);
         Click(100, 400); Click(400, 400); Click(250, 200);
+    }
+
+    // Mono の X11 キーボード状態で Shift / Ctrl を押したままにする (Control.ModifierKeys が読む)
+    protected void Hold(Keys key, bool down)
+    {
+        var keyboard = typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUIX11").GetField("Keyboard", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+        ((byte[])keyboard.GetType().GetField("key_state_table", Any).GetValue(keyboard))[(int)key] = (byte)(down ? 0x80 : 0);
+    }
+
+    // キャンバスを描いて、用紙の座標 (x, y) の色を返す
+    protected System.Drawing.Color Pixel(double x, double y)
+    {
+        using (var bmp = new System.Drawing.Bitmap(Canvas.Width, Canvas.Height))
+        {
+            Canvas.DrawToBitmap(bmp, new System.Drawing.Rectangle(0, 0, Canvas.Width, Canvas.Height));
+            var pan = Get<System.Drawing.PointF>("panOffset");
+            float zoom = Get<float>("zoomFactor");
+            return bmp.GetPixel((int)(x * zoom + pan.X), (int)(y * zoom + pan.Y));
+        }
+    }
+
+    // 多角形作図: グリッド吸着で 4 m × 5 m の四角形を閉じる
+    protected void DrawPolygon()
+    {
+        Tool("rbPolygon");
+        Get<CheckBox>("chkSnapGrid").Checked = true;
+        foreach (var (x, y) in new[] { (2, 2), (6, 2), (6, 7), (2, 7) }) Click(M(x), M(y));
+        Click(500, 500, MouseButtons.Right);
     }
 
     protected bool Key(Keys keys)

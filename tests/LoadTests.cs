@@ -9,9 +9,7 @@ public class LoadTests : FormTest
 {
     static string WriteFile(params string[] lines)
     {
-        string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-        Directory.CreateDirectory(dir);
-        string path = Path.Combine(dir, "土地.chiseki");
+        string path = TempFile("土地.chiseki");
         File.WriteAllLines(path, lines);
         return path;
     }
@@ -47,5 +45,32 @@ public class LoadTests : FormTest
         Assert.Equal(Color.Gainsboro.ToArgb(), placeholder.GetPixel(2, 2).ToArgb());
         Assert.Equal("かんたん地積測量図ver1.08【無料お試し版】 - [土地.chiseki]", form.Text);
         Assert.Equal("70%", Get<Label>("lblZoom").Text);
+    }
+
+    [Fact]
+    public void LoadAsksToSaveUnsavedChangesFirst()
+    {
+        Tool("rbAddBoundaryMark");
+        Click(100, 100);
+        Answer(DialogResult.Yes, DialogResult.OK);
+        Press("btnLoad");
+        Answer(DialogResult.Cancel);
+        Press("btnLoad");
+
+        Assert.Equal(new[] { "読込の確認", "機能制限", "読込の確認" }, seen.Select(s => s.Split(':')[0]));
+        Assert.Single(Objects);
+    }
+
+    [Fact]
+    public void BuildAllPolygonsClosesARingAndLeavesAnOpenChain()
+    {
+        PointD P(double x, double y) => new PointD(x, y);
+        var ring = new System.Collections.Generic.List<CustomLine> { new CustomLine(P(0, 0), P(10, 0)), new CustomLine(P(10, 10), P(10, 0)), new CustomLine(P(10, 10), P(0, 10)), new CustomLine(P(0, 0), P(0, 10)) };
+        var chain = new System.Collections.Generic.List<CustomLine> { new CustomLine(P(20, 0), P(30, 0)), new CustomLine(P(30, 0), P(30, 10)), new CustomLine(P(30, 10), P(20, 10)) };
+        var build = typeof(かんたん地積測量図ver1_08.MainForms).GetMethod("BuildAllPolygons", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+        System.Collections.IList Polys(System.Collections.Generic.List<CustomLine> lines) => (System.Collections.IList)build.Invoke(form, new object[] { lines });
+
+        Assert.Single(Polys(ring.Concat(chain).ToList()));
+        Assert.Empty(Polys(chain));
     }
 }

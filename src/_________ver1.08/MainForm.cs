@@ -243,9 +243,10 @@ namespace かんたん地積測量図ver1_08
                     double centerX = cnt > 0 ? cx / cnt : paperSizePixels.Width / 2.0;
                     double centerY = cnt > 0 ? cy / cnt : paperSizePixels.Height / 2.0;
 
+                    HashSet<PointD> updatedNodes = new HashSet<PointD>();
                     foreach (var obj in canvasObjects)
                     {
-                        if (obj is CustomLine ln) { ln.Start.X = centerX + (ln.Start.X - centerX) * ratio; ln.Start.Y = centerY + (ln.Start.Y - centerY) * ratio; ln.End.X = centerX + (ln.End.X - centerX) * ratio; ln.End.Y = centerY + (ln.End.Y - centerY) * ratio; }
+                        if (obj is CustomLine ln) { if (updatedNodes.Add(ln.Start)) { ln.Start.X = centerX + (ln.Start.X - centerX) * ratio; ln.Start.Y = centerY + (ln.Start.Y - centerY) * ratio; } if (updatedNodes.Add(ln.End)) { ln.End.X = centerX + (ln.End.X - centerX) * ratio; ln.End.Y = centerY + (ln.End.Y - centerY) * ratio; } }
                         else if (obj is CustomSlope slp) { slp.Start.X = centerX + (slp.Start.X - centerX) * ratio; slp.Start.Y = centerY + (slp.Start.Y - centerY) * ratio; slp.End.X = centerX + (slp.End.X - centerX) * ratio; slp.End.Y = centerY + (slp.End.Y - centerY) * ratio; }
                         else if (obj is CustomEllipse el) { el.Pos.X = centerX + (el.Pos.X - centerX) * ratio; el.Pos.Y = centerY + (el.Pos.Y - centerY) * ratio; el.Width *= ratio; el.Height *= ratio; }
                         else if (obj is CustomText txt) { txt.Pos.X = centerX + (txt.Pos.X - centerX) * ratio; txt.Pos.Y = centerY + (txt.Pos.Y - centerY) * ratio; }
