@@ -29,7 +29,6 @@ public abstract class FormTest : IDisposable
     public void Dispose() { Hold(Keys.ShiftKey, false); Hold(Keys.ControlKey, false); timer.Dispose(); form.Dispose(); }
 
     protected T Get<T>(string name) => (T)typeof(MainForms).GetField(name, Any).GetValue(form);
-    protected void Set(string name, object value) => typeof(MainForms).GetField(name, Any).SetValue(form, value);
     protected List<MainForms.ILayerObject> Objects => Get<List<MainForms.ILayerObject>>("canvasObjects");
     protected List<T> All<T>() => Objects.OfType<T>().ToList();
     protected string Area => Get<Label>("lblArea").Text;
