@@ -66,12 +66,17 @@ public abstract class FormTest : IDisposable
     static IEnumerable<Control> Flatten(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Flatten(x)));
 
     // キャンバスの座標 (用紙の左上から、表示倍率 100% で) でマウスを操作する
-    protected void Mouse(string what, MouseButtons button, double x, double y, int delta = 0)
+    System.Drawing.Point ToScreen(double x, double y)
     {
         var pan = Get<System.Drawing.PointF>("panOffset");
         float zoom = Get<float>("zoomFactor");
-        var args = new MouseEventArgs(button, 1, (int)Math.Round(x * zoom + pan.X), (int)Math.Round(y * zoom + pan.Y), delta);
-        typeof(Control).GetMethod("On" + what, Any).Invoke(Canvas, new object[] { args });
+        return new System.Drawing.Point((int)Math.Round(x * zoom + pan.X), (int)Math.Round(y * zoom + pan.Y));
+    }
+
+    protected void Mouse(string what, MouseButtons button, double x, double y, int delta = 0)
+    {
+        var pt = ToScreen(x, y);
+        typeof(Control).GetMethod("On" + what, Any).Invoke(Canvas, new object[] { new MouseEventArgs(button, 1, pt.X, pt.Y, delta) });
     }
 
     protected void Click(double x, double y, MouseButtons button = MouseButtons.Left)
@@ -109,9 +114,8 @@ public abstract class FormTest : IDisposable
         using (var bmp = new System.Drawing.Bitmap(Canvas.Width, Canvas.Height))
         {
             Canvas.DrawToBitmap(bmp, new System.Drawing.Rectangle(0, 0, Canvas.Width, Canvas.Height));
-            var pan = Get<System.Drawing.PointF>("panOffset");
-            float zoom = Get<float>("zoomFactor");
-            return bmp.GetPixel((int)(x * zoom + pan.X), (int)(y * zoom + pan.Y));
+            var pt = ToScreen(x, y);
+            return bmp.GetPixel(pt.X, pt.Y);
         }
     }
 
