@@ -40,6 +40,9 @@ public class ViewTests : FormTest
     [Fact]
     public void WheelZoomsAboutThePointerWithinItsLimitsAndDragsPan()
     {
+        Get<ComboBox>("cmbPresetScale").Focus();
+        typeof(Control).GetMethod("OnMouseEnter", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(Canvas, new object[] { System.EventArgs.Empty });
+        Assert.True(Canvas.Focused);
         Mouse("MouseWheel", MouseButtons.None, 400, 300, 120);
         Assert.Equal("107%", Zoom);
         var pan = Get<System.Drawing.PointF>("panOffset");

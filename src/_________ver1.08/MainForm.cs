@@ -398,6 +398,7 @@ namespace かんたん地積測量図ver1_08
             canvas.MouseUp += Canvas_MouseUp;
             canvas.Paint += Canvas_Paint;
             canvas.MouseWheel += Canvas_MouseWheel;
+            canvas.MouseEnter += (s, e) => canvas.Focus();
             canvas.DoubleClick += Canvas_DoubleClick;
             this.Controls.Add(canvas);
             canvas.BringToFront();
