@@ -41,7 +41,7 @@ public class ViewTests : FormTest
     public void WheelZoomsAboutThePointerWithinItsLimitsAndDragsPan()
     {
         Get<ComboBox>("cmbPresetScale").Focus();
-        typeof(Control).GetMethod("OnMouseEnter", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(Canvas, new object[] { System.EventArgs.Empty });
+        Mouse("MouseEnter", MouseButtons.None, 400, 300);
         Assert.True(Canvas.Focused);
         Mouse("MouseWheel", MouseButtons.None, 400, 300, 120);
         Assert.Equal("107%", Zoom);
