@@ -36,6 +36,14 @@ public class DrawTests : FormTest
     }
 
     [Fact]
+    public void Job2_TextThatIsNoNumberKeepsTheMeasuredSide()
+    {
+        DrawSansha("x", "16", "12");
+        Assert.Equal(300.0, Length(All<CustomLine>()[0]), 6);
+        Assert.Equal(new[] { "12.00m", "16.00m", "19.84m" }, DimTexts);
+    }
+
+    [Fact]
     public void Job3_PolygonClosesWithSideAndAreaTexts()
     {
         DrawPolygon();

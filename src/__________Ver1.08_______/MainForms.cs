@@ -182,7 +182,7 @@ namespace かんたん地積測量図ver1_08
                                 Button btnOk = new Button() { Text = "確定", Left = 145, Top = 60, Width = 75, DialogResult = DialogResult.OK };
                                 inputForm.Controls.AddRange(new Control[] { lbl, txtDist, btnOk });
                                 inputForm.AcceptButton = btnOk;
-                                if (inputForm.ShowDialog() == DialogResult.OK) { double.TryParse(txtDist.Text, out editDist); }
+                                if (inputForm.ShowDialog() == DialogResult.OK) { if (double.TryParse(txtDist.Text, out double d)) editDist = d; }
                             }
                             double angle = Math.Atan2(dragCurrentLogicalPt.Y - dragStartLogicalPt.Y, dragCurrentLogicalPt.X - dragStartLogicalPt.X);
                             dragCurrentLogicalPt = new PointD(dragStartLogicalPt.X + editDist * scale * Math.Cos(angle), dragStartLogicalPt.Y + editDist * scale * Math.Sin(angle));
@@ -210,11 +210,11 @@ namespace かんたん地積測量図ver1_08
                             Button btnOk = new Button() { Text = "確定", Left = 160, Top = 100, Width = 75, DialogResult = DialogResult.OK };
                             inputForm.Controls.AddRange(new Control[] { lblW, txtW, lblH, txtH, btnOk });
                             inputForm.AcceptButton = btnOk;
-                            if (inputForm.ShowDialog() == DialogResult.OK) { double.TryParse(txtW.Text, out editW); double.TryParse(txtH.Text, out editH); }
+                            if (inputForm.ShowDialog() == DialogResult.OK) { if (double.TryParse(txtW.Text, out double w)) editW = w; if (double.TryParse(txtH.Text, out double h)) editH = h; }
                         }
 
                         double pixelNewW = editW * scale; double pixelNewH = editH * scale;
-                        double x2 = dragStartLogicalPt.X + pixelNewW * Math.Sign(dragCurrentLogicalPt.X - dragStartLogicalPt.X); double y2 = dragStartLogicalPt.Y + pixelNewH * Math.Sign(dragCurrentLogicalPt.Y - dragStartLogicalPt.Y);
+                        double x2 = dragStartLogicalPt.X + pixelNewW * (dragCurrentLogicalPt.X >= dragStartLogicalPt.X ? 1 : -1); double y2 = dragStartLogicalPt.Y + pixelNewH * (dragCurrentLogicalPt.Y >= dragStartLogicalPt.Y ? 1 : -1);
 
                         PointD p1 = new PointD(Math.Min(dragStartLogicalPt.X, x2), Math.Min(dragStartLogicalPt.Y, y2));
                         PointD p2 = new PointD(Math.Max(dragStartLogicalPt.X, x2), Math.Min(dragStartLogicalPt.Y, y2));
@@ -244,7 +244,7 @@ namespace かんたん地積測量図ver1_08
                             Button btnOk = new Button() { Text = "確定", Left = 160, Top = 100, Width = 75, DialogResult = DialogResult.OK };
                             inputForm.Controls.AddRange(new Control[] { lblW, txtW, lblH, txtH, btnOk });
                             inputForm.AcceptButton = btnOk;
-                            if (inputForm.ShowDialog() == DialogResult.OK) { double.TryParse(txtW.Text, out editW); double.TryParse(txtH.Text, out editH); }
+                            if (inputForm.ShowDialog() == DialogResult.OK) { if (double.TryParse(txtW.Text, out double w)) editW = w; if (double.TryParse(txtH.Text, out double h)) editH = h; }
                         }
 
                         double pixelNewW = editW * scale; double pixelNewH = editH * scale;

@@ -307,9 +307,9 @@ namespace かんたん地積測量図ver1_08
                                 dialog.AcceptButton = btnOk;
                                 if (dialog.ShowDialog() == DialogResult.OK)
                                 {
-                                    double.TryParse(txtAB.Text, out ret_base);
-                                    double.TryParse(txtBC.Text, out ret_BC);
-                                    double.TryParse(txtCA.Text, out ret_CA);
+                                    if (double.TryParse(txtAB.Text, out double ab)) ret_base = ab;
+                                    if (double.TryParse(txtBC.Text, out double bc)) ret_BC = bc;
+                                    if (double.TryParse(txtCA.Text, out double ca)) ret_CA = ca;
                                 }
                             }
                             double pix_c = ret_base * scale;
