@@ -159,6 +159,7 @@ namespace かんたん地積測量図ver1_08
                     }
                 }
 
+                if (closed) polyPts.RemoveAt(polyPts.Count - 1); // 始点と重なる終点は除く
                 if (closed && polyPts.Count >= 3)
                 {
                     PointF[] pts = new PointF[polyPts.Count];
