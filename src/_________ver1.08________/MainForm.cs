@@ -389,7 +389,9 @@ namespace かんたん地積測量図ver1_08
                         if (dlg.ShowDialog() == DialogResult.OK)
                         {
                             try { File.WriteAllText(settingsPath, Path.GetDirectoryName(dlg.FileName)); } catch { }
-                            Image usr = Image.FromFile(dlg.FileName);
+                            Image usr;
+                            try { usr = Image.FromFile(dlg.FileName); }
+                            catch (Exception ex) { MessageBox.Show($"画像の読み込み中にエラーが発生しました。\n詳細: {ex.Message}", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
                             CustomImage imgObj = new CustomImage(clickPt, usr, dlg.FileName, usr.Width * 0.5, usr.Height * 0.5, 0f, trkOpacity.Value / 100f);
                             canvasObjects.Add(imgObj);
                             SaveStateForUndo(true);
