@@ -261,28 +261,31 @@ namespace かんたん地積測量図ver1_08
             else if (obj is SanshaTableObject sansha)
             {
                 float tx = (float)sansha.Pos.X, ty = (float)sansha.Pos.Y, tw = (float)sansha.Width;
-                g.FillRectangle(Brushes.White, tx, ty, tw, (float)sansha.Height);
-                g.DrawRectangle(Pens.Black, tx, ty, tw, (float)sansha.Height);
-                g.DrawString("求積表", new Font("MS UI Gothic", fontSize + 1, FontStyle.Bold), Brushes.Black, tx + 10, ty + 6);
-                g.DrawLine(Pens.Black, tx, ty + 24, tx + tw, ty + 24);
-                g.DrawString("地番 / 番号", new Font("MS UI Gothic", fontSize), Brushes.Black, tx + 10, ty + 30);
-                g.DrawString("底辺(m)", new Font("MS UI Gothic", fontSize), Brushes.Black, tx + 95, ty + 30);
-                g.DrawString("高さ(m)", new Font("MS UI Gothic", fontSize), Brushes.Black, tx + 155, ty + 30);
-                g.DrawString("面積(㎡)", new Font("MS UI Gothic", fontSize), Brushes.Black, tx + 215, ty + 30);
-                g.DrawLine(Pens.Black, tx, ty + 46, tx + tw, ty + 46);
-
-                float rowY = ty + 52;
-                foreach (var row in sansha.Rows)
+                using (Font titleFont = new Font("MS UI Gothic", fontSize + 1, FontStyle.Bold), tableFont = new Font("MS UI Gothic", fontSize), boldFont = new Font("MS UI Gothic", fontSize, FontStyle.Bold))
                 {
-                    g.DrawString(row[0], new Font("MS UI Gothic", fontSize), Brushes.Black, tx + 15, rowY);
-                    g.DrawString(row[1], new Font("MS UI Gothic", fontSize), Brushes.Black, tx + 95, rowY);
-                    g.DrawString(row[2], new Font("MS UI Gothic", fontSize), Brushes.Black, tx + 155, rowY);
-                    g.DrawString(row[3], new Font("MS UI Gothic", fontSize), Brushes.Black, tx + 215, rowY);
-                    rowY += 24f;
+                    g.FillRectangle(Brushes.White, tx, ty, tw, (float)sansha.Height);
+                    g.DrawRectangle(Pens.Black, tx, ty, tw, (float)sansha.Height);
+                    g.DrawString("求積表", titleFont, Brushes.Black, tx + 10, ty + 6);
+                    g.DrawLine(Pens.Black, tx, ty + 24, tx + tw, ty + 24);
+                    g.DrawString("地番 / 番号", tableFont, Brushes.Black, tx + 10, ty + 30);
+                    g.DrawString("底辺(m)", tableFont, Brushes.Black, tx + 95, ty + 30);
+                    g.DrawString("高さ(m)", tableFont, Brushes.Black, tx + 155, ty + 30);
+                    g.DrawString("面積(㎡)", tableFont, Brushes.Black, tx + 215, ty + 30);
+                    g.DrawLine(Pens.Black, tx, ty + 46, tx + tw, ty + 46);
+
+                    float rowY = ty + 52;
+                    foreach (var row in sansha.Rows)
+                    {
+                        g.DrawString(row[0], tableFont, Brushes.Black, tx + 15, rowY);
+                        g.DrawString(row[1], tableFont, Brushes.Black, tx + 95, rowY);
+                        g.DrawString(row[2], tableFont, Brushes.Black, tx + 155, rowY);
+                        g.DrawString(row[3], tableFont, Brushes.Black, tx + 215, rowY);
+                        rowY += 24f;
+                    }
+                    g.DrawLine(Pens.Black, tx, rowY - 4, tx + tw, rowY - 4);
+                    g.DrawString("合計地積", boldFont, Brushes.Black, tx + 15, rowY);
+                    g.DrawString(sansha.TotalAreaText + " ㎡", boldFont, Brushes.Red, tx + 205, rowY);
                 }
-                g.DrawLine(Pens.Black, tx, rowY - 4, tx + tw, rowY - 4);
-                g.DrawString("合計地積", new Font("MS UI Gothic", fontSize, FontStyle.Bold), Brushes.Black, tx + 15, rowY);
-                g.DrawString(sansha.TotalAreaText + " ㎡", new Font("MS UI Gothic", fontSize, FontStyle.Bold), Brushes.Red, tx + 205, rowY);
             }
         }
 

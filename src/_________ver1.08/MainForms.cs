@@ -215,7 +215,7 @@ namespace かんたん地積測量図ver1_08
                     }
                 }
             }
-            return new TextureBrush(bmp);
+            using (bmp) return new TextureBrush(bmp);
         }
 
         private CustomText CreateDimText(PointD p1, PointD p2, string txt, int gId, PointD center)

@@ -188,7 +188,7 @@ namespace かんたん地積測量図ver1_08
                                         catch { } 
                                     } 
                                 } 
-                                if (lImgObj == null) { Bitmap d = new Bitmap(120, 120); using (Graphics dg = Graphics.FromImage(d)) { dg.Clear(Color.Gainsboro); dg.DrawString("読込失敗", new System.Drawing.Font("MS UI Gothic", 9), System.Drawing.Brushes.Red, 5, 50); } lImgObj = d; } 
+                                if (lImgObj == null) { Bitmap d = new Bitmap(120, 120); using (Graphics dg = Graphics.FromImage(d)) { dg.Clear(Color.Gainsboro); using (var f = new System.Drawing.Font("MS UI Gothic", 9)) dg.DrawString("読込失敗", f, System.Drawing.Brushes.Red, 5, 50); } lImgObj = d; } 
                                 CustomImage loadedImg = new CustomImage(new PointD(lx, ly), lImgObj, actualPath, lw, lh, lan, lop) { GroupId = lgid }; 
                                 if(p[0] == "IMAGE" && p.Length >= 11) { loadedImg.FillColor = Color.FromArgb(GetI(p, 9, 0)); loadedImg.FillPattern = (FillType)GetI(p, 10, 0); } 
                                 if(p[0] == "IMAGE" && p.Length >= 12) { loadedImg.FillOpacity = GetF(p, 11, 0.5f); } 
