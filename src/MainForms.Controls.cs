@@ -1,6 +1,4 @@
 using System.Drawing;
-using System.Drawing.Imaging;
-using System.Drawing.Printing;
 using System.Windows.Forms;
 
 namespace かんたん地積測量図ver1_08

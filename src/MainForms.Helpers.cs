@@ -2,9 +2,7 @@ using System;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Collections.Generic;
-using System.Drawing.Printing;
 using System.Drawing.Drawing2D;
-using System.Linq;
 
 namespace かんたん地積測量図ver1_08
 {

@@ -1,9 +1,5 @@
-using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Linq;
-using System.Runtime.Serialization.Json;
 using System.Windows.Forms;
 
 namespace かんたん地積測量図ver1_08
