@@ -121,7 +121,7 @@ namespace かんたん地積測量図ver1_08
                         if (p[0] == "CONFIG") 
                         { 
                             scale = GetD(p, 1, scale); fontSize = GetF(p, 2, fontSize); 
-                            paperSizePixels = new System.Drawing.Size(GetI(p, 3, paperSizePixels.Width), GetI(p, 4, paperSizePixels.Height)); 
+                            paperSizePixels = new Size(GetI(p, 3, paperSizePixels.Width), GetI(p, 4, paperSizePixels.Height)); 
                             if (p.Length >= 6) showLayoutFrame = GetB(p, 5, false); 
                             btnLayout.BackColor = showLayoutFrame ? Color.LightSkyBlue : Color.LightGoldenrodYellow;
                         }
@@ -187,7 +187,7 @@ namespace かんたん地積測量図ver1_08
                                         catch { } 
                                     } 
                                 } 
-                                if (lImgObj == null) { Bitmap d = new Bitmap(120, 120); using (Graphics dg = Graphics.FromImage(d)) { dg.Clear(Color.Gainsboro); using (var f = new System.Drawing.Font("MS UI Gothic", 9)) dg.DrawString("読込失敗", f, System.Drawing.Brushes.Red, 5, 50); } lImgObj = d; } 
+                                if (lImgObj == null) { Bitmap d = new Bitmap(120, 120); using (Graphics dg = Graphics.FromImage(d)) { dg.Clear(Color.Gainsboro); using (var f = new Font("MS UI Gothic", 9)) dg.DrawString("読込失敗", f, Brushes.Red, 5, 50); } lImgObj = d; } 
                                 CustomImage loadedImg = new CustomImage(new PointD(lx, ly), lImgObj, actualPath, lw, lh, lan, lop) { GroupId = lgid }; 
                                 if(p[0] == "IMAGE" && p.Length >= 11) { loadedImg.FillColor = Color.FromArgb(GetI(p, 9, 0)); loadedImg.FillPattern = (FillType)GetI(p, 10, 0); } 
                                 if(p[0] == "IMAGE" && p.Length >= 12) { loadedImg.FillOpacity = GetF(p, 11, 0.5f); } 
@@ -205,9 +205,9 @@ namespace かんたん地積測量図ver1_08
                         if (Math.Abs(scale - (10.0 * testV)) < 0.1) cmbPresetScale.SelectedIndex = 0;
                         else if (Math.Abs(scale - (5.0 * testV)) < 0.1) cmbPresetScale.SelectedIndex = 1;
                         else if (Math.Abs(scale - (4.0 * testV)) < 0.1) cmbPresetScale.SelectedIndex = 2;
-                        else if (Math.Abs(scale - (3.3333333333333335 * testV)) < 0.1) cmbPresetScale.SelectedIndex = 3;
+                        else if (Math.Abs(scale - (10.0 / 3.0 * testV)) < 0.1) cmbPresetScale.SelectedIndex = 3;
                         else if (Math.Abs(scale - (2.0 * testV)) < 0.1) cmbPresetScale.SelectedIndex = 4;
-                        else if (Math.Abs(scale - (1.6666666666666667 * testV)) < 0.1) cmbPresetScale.SelectedIndex = 5;
+                        else if (Math.Abs(scale - (5.0 / 3.0 * testV)) < 0.1) cmbPresetScale.SelectedIndex = 5;
 
                         if (paperSizePixels.Width == 1123 && paperSizePixels.Height == 794) cmbPaperSize.SelectedIndex = 0;
                         else if (paperSizePixels.Width == 1587 && paperSizePixels.Height == 1123) cmbPaperSize.SelectedIndex = 1;

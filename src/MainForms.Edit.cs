@@ -31,7 +31,7 @@ namespace かんたん地積測量図ver1_08
 
         private void ShiftGroupObjectsIncremental(int gId, double dx, double dy)
         {
-            System.Collections.Generic.HashSet<PointD> updatedNodes = new System.Collections.Generic.HashSet<PointD>();
+            HashSet<PointD> updatedNodes = new HashSet<PointD>();
             foreach (var obj in canvasObjects)
             {
                 if (obj.GroupId != gId) continue;
@@ -97,7 +97,7 @@ namespace かんたん地積測量図ver1_08
             foreach (var objInList in copiedObjectsList)
             {
                 ILayerObject newCopy = objInList.Clone();
-                if (newGId != -1) newCopy.GroupId = newGId; else newCopy.GroupId = -1;
+                newCopy.GroupId = newGId;
                 ShiftObjectIncremental(newCopy, shift, shift);
                 canvasObjects.Add(newCopy);
                 if (firstPasted == null) firstPasted = newCopy;
@@ -160,8 +160,7 @@ namespace かんたん地積測量図ver1_08
 
             contextMenu.Items[4].Enabled = (hitGroupId != -1 && !isSingleSelected);
 
-            bool canGroup = (hitGroupId != -1 && !isSingleSelected);
-            contextMenu.Items[5].Enabled = canGroup;
+            contextMenu.Items[5].Enabled = (hitGroupId != -1 && !isSingleSelected);
 
             contextMenu.Items[7].Enabled = hasSelection;
             contextMenu.Items[8].Enabled = hasSelection;

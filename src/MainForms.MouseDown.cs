@@ -131,7 +131,7 @@ namespace かんたん地積測量図ver1_08
                         {
                             if (!IsObjectVisible(canvasObjects[i])) continue;
                             ILayerObject obj = canvasObjects[i];
-                            if (obj is CustomText txt && txt.ContainsPoint(clickPt, 5.0 / 1.0)) { selectedObject = txt; dragStartMouse = clickPt; origSinglePos = txt.Pos.Clone(); SetupGroupMovement(-1); isSingleSelected = true; handled = true; break; }
+                            if (obj is CustomText txt && txt.ContainsPoint(clickPt, 5.0)) { selectedObject = txt; dragStartMouse = clickPt; origSinglePos = txt.Pos.Clone(); SetupGroupMovement(-1); isSingleSelected = true; handled = true; break; }
                             if (obj is SanshaTableObject tObj && tObj.ContainsPoint(clickPt)) { selectedObject = tObj; dragStartMouse = clickPt; origSinglePos = tObj.Pos.Clone(); SetupGroupMovement(tObj.GroupId); handled = true; break; }
                             if (obj is CustomBoundaryMark mObj && CalculateDistance(clickPt, mObj.Pos) < lineThreshold)
                             {
@@ -322,11 +322,10 @@ namespace かんたん地積測量図ver1_08
 
                             double pix_b = ret_CA * scale;
                             double pix_a = ret_BC * scale;
-                            double pix_ab = pix_c;
 
-                            if (pix_ab > 0 && (pix_b + pix_a) >= pix_ab && Math.Abs(pix_b - pix_a) <= pix_ab)
+                            if (pix_c > 0 && (pix_b + pix_a) >= pix_c && Math.Abs(pix_b - pix_a) <= pix_c)
                             {
-                                double cosBeta = (pix_ab * pix_ab + pix_b * pix_b - pix_a * pix_a) / (2.0 * pix_ab * pix_b);
+                                double cosBeta = (pix_c * pix_c + pix_b * pix_b - pix_a * pix_a) / (2.0 * pix_c * pix_b);
                                 double hsBt = Math.Sqrt(1.0 - Math.Pow(cosBeta, 2.0));
                                 double angleBase = Math.Atan2(currentPoints[1].Y - currentPoints[0].Y, currentPoints[1].X - currentPoints[0].X);
                                 double angleCA = Math.Atan2(currentPoints[2].Y - currentPoints[0].Y, currentPoints[2].X - currentPoints[0].X);

@@ -50,7 +50,7 @@ namespace かんたん地積測量図ver1_08
                 var s = g.Save();
                 g.TranslateTransform((float)ell.Pos.X, (float)ell.Pos.Y);
                 g.RotateTransform(ell.Angle);
-                using (Pen p = new Pen(isSelected ? Color.Blue : ell.LineColor, (float)ell.Thickness))
+                using (Pen p = new Pen(isSelected ? Color.Blue : ell.LineColor, ell.Thickness))
                 {
                     if (ell.Style == LineType.Dash) p.DashStyle = DashStyle.Dash;
                     else if (ell.Style == LineType.FineDash) p.DashPattern = new float[] { 1, 1 };
@@ -81,7 +81,7 @@ namespace かんたん地積測量図ver1_08
             }
             else if (obj is CustomLine l)
             {
-                using (Pen p = new Pen(isSelected ? Color.Blue : l.LineColor, (float)l.Thickness))
+                using (Pen p = new Pen(isSelected ? Color.Blue : l.LineColor, l.Thickness))
                 {
                     if (l.Style == LineType.Dash) p.DashStyle = DashStyle.Dash;
                     else if (l.Style == LineType.FineDash) p.DashPattern = new float[] { 1, 1 };
@@ -164,7 +164,7 @@ namespace かんたん地積測量図ver1_08
             }
             else if (obj is CustomSlope slope)
             {
-                using (Pen p = new Pen(isSelected ? Color.Blue : slope.LineColor, (float)slope.Thickness))
+                using (Pen p = new Pen(isSelected ? Color.Blue : slope.LineColor, slope.Thickness))
                 {
                     double dx = slope.End.X - slope.Start.X;
                     double dy = slope.End.Y - slope.Start.Y;
@@ -235,12 +235,9 @@ namespace かんたん地積測量図ver1_08
                         var selState = g.Save();
                         g.TranslateTransform((float)txt.Pos.X, (float)txt.Pos.Y);
                         g.RotateTransform(txt.Angle);
-                        using (Font f = new Font("MS UI Gothic", fsize, txt.IsBold ? FontStyle.Bold : FontStyle.Regular))
+                        using (Pen pen = new Pen(Color.Orange, 1.2f) { DashStyle = DashStyle.Dash })
                         {
-                            using (Pen pen = new Pen(Color.Orange, 1.2f) { DashStyle = DashStyle.Dash })
-                            {
-                                g.DrawRectangle(pen, (float)(-txt.HitWidth / 2 - 2), (float)(-txt.HitHeight / 2 - 2), (float)txt.HitWidth + 4, (float)txt.HitHeight + 4);
-                            }
+                            g.DrawRectangle(pen, (float)(-txt.HitWidth / 2 - 2), (float)(-txt.HitHeight / 2 - 2), (float)txt.HitWidth + 4, (float)txt.HitHeight + 4);
                         }
                         g.Restore(selState);
                     }
