@@ -18,7 +18,7 @@ namespace かんたん地積測量図ver1_08
         }
         #region データモデル定義 (クラス/列挙型)
         
-        // ★ 頂点演算用の高精度座標構造体
+        // ★ 頂点演算用の高精度座標クラス
         public class PointD 
         { 
             public double X { get; set; }

@@ -201,13 +201,13 @@ namespace かんたん地積測量図ver1_08
                             else if (p[0] == "SANSHAHIST") sanshaHistory.Add(new SanshaTriangleData { Name = GetS(p, 1) ?? "", BaseLen = GetD(p, 2, 0), HeightLen = GetD(p, 3, 0), Area = GetD(p, 4, 0) });
                         }
 
-                        double testV = 3.7795275590551185; 
-                        if (Math.Abs(scale - (10.0 * testV)) < 0.1) cmbPresetScale.SelectedIndex = 0;
-                        else if (Math.Abs(scale - (5.0 * testV)) < 0.1) cmbPresetScale.SelectedIndex = 1;
-                        else if (Math.Abs(scale - (4.0 * testV)) < 0.1) cmbPresetScale.SelectedIndex = 2;
-                        else if (Math.Abs(scale - (10.0 / 3.0 * testV)) < 0.1) cmbPresetScale.SelectedIndex = 3;
-                        else if (Math.Abs(scale - (2.0 * testV)) < 0.1) cmbPresetScale.SelectedIndex = 4;
-                        else if (Math.Abs(scale - (5.0 / 3.0 * testV)) < 0.1) cmbPresetScale.SelectedIndex = 5;
+                        double pixelsPerMm = 3.7795275590551185; 
+                        if (Math.Abs(scale - (10.0 * pixelsPerMm)) < 0.1) cmbPresetScale.SelectedIndex = 0;
+                        else if (Math.Abs(scale - (5.0 * pixelsPerMm)) < 0.1) cmbPresetScale.SelectedIndex = 1;
+                        else if (Math.Abs(scale - (4.0 * pixelsPerMm)) < 0.1) cmbPresetScale.SelectedIndex = 2;
+                        else if (Math.Abs(scale - (10.0 / 3.0 * pixelsPerMm)) < 0.1) cmbPresetScale.SelectedIndex = 3;
+                        else if (Math.Abs(scale - (2.0 * pixelsPerMm)) < 0.1) cmbPresetScale.SelectedIndex = 4;
+                        else if (Math.Abs(scale - (5.0 / 3.0 * pixelsPerMm)) < 0.1) cmbPresetScale.SelectedIndex = 5;
 
                         if (paperSizePixels.Width == 1123 && paperSizePixels.Height == 794) cmbPaperSize.SelectedIndex = 0;
                         else if (paperSizePixels.Width == 1587 && paperSizePixels.Height == 1123) cmbPaperSize.SelectedIndex = 1;
@@ -258,12 +258,12 @@ namespace かんたん地積測量図ver1_08
         private void BtnTable_Click(object sender, EventArgs e)
         {
             if (sanshaHistory.Count == 0) return;
-            double twR = 280; double thR = 24 + sanshaHistory.Count * 24 + 24;
+            double tableWidth = 280; double tableHeight = 24 + sanshaHistory.Count * 24 + 24;
             // 右下（用紙からマージン50px分内側）に配置
-            PointD ptAppend = new PointD(paperSizePixels.Width - twR - 50, paperSizePixels.Height - thR - 50);
-            SanshaTableObject tbl = new SanshaTableObject(ptAppend); double sA = 0;
-            foreach (var tri in sanshaHistory) { sA += tri.Area; tbl.Rows.Add(new string[] { tri.Name, $"{tri.BaseLen:F2}", $"{tri.HeightLen:F2}", $"{tri.Area:F2}" }); }
-            tbl.TotalAreaText = $"{sA:F2}"; tbl.Height = thR; 
+            PointD ptAppend = new PointD(paperSizePixels.Width - tableWidth - 50, paperSizePixels.Height - tableHeight - 50);
+            SanshaTableObject tbl = new SanshaTableObject(ptAppend); double totalArea = 0;
+            foreach (var tri in sanshaHistory) { totalArea += tri.Area; tbl.Rows.Add(new string[] { tri.Name, $"{tri.BaseLen:F2}", $"{tri.HeightLen:F2}", $"{tri.Area:F2}" }); }
+            tbl.TotalAreaText = $"{totalArea:F2}"; tbl.Height = tableHeight; 
             canvasObjects.Add(tbl); 
             SaveStateForUndo(true);
             canvas.Invalidate();

@@ -323,7 +323,7 @@ namespace かんたん地積測量図ver1_08
 
         private void SaveStateForUndo(bool clearRedo = true)
         {
-            // 🔥 UndoSnapshotにUI状態（showLayoutFrame等）も保存して復元させる
+            // UndoSnapshotにUI状態（showLayoutFrame等）も保存して復元させる
             UndoSnapshot snap = new UndoSnapshot { 
                 CanvasObjects = new List<ILayerObject>(), 
                 CurrentPoints = new List<PointD>(), 
@@ -406,7 +406,7 @@ namespace かんたん地積測量図ver1_08
             }
         }
 
-        // 🔥 内部の面積だけでなく、この面を利用している表とも連動
+        // 内部の面積だけでなく、この面を利用している表とも連動
         private void UpdatePolygonArea(int gId)
         {
             List<CustomLine> lines = new List<CustomLine>(); List<CustomText> areaTexts = new List<CustomText>(); List<CustomText> labelTexts = new List<CustomText>();

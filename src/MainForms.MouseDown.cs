@@ -326,16 +326,16 @@ namespace かんたん地積測量図ver1_08
                             if (pix_c > 0 && (pix_b + pix_a) >= pix_c && Math.Abs(pix_b - pix_a) <= pix_c)
                             {
                                 double cosBeta = (pix_c * pix_c + pix_b * pix_b - pix_a * pix_a) / (2.0 * pix_c * pix_b);
-                                double hsBt = Math.Sqrt(1.0 - Math.Pow(cosBeta, 2.0));
+                                double sinBeta = Math.Sqrt(1.0 - Math.Pow(cosBeta, 2.0));
                                 double angleBase = Math.Atan2(currentPoints[1].Y - currentPoints[0].Y, currentPoints[1].X - currentPoints[0].X);
                                 double angleCA = Math.Atan2(currentPoints[2].Y - currentPoints[0].Y, currentPoints[2].X - currentPoints[0].X);
                                 double deltaAngle = angleCA - angleBase;
                                 while (deltaAngle < -Math.PI) deltaAngle += Math.PI * 2;
                                 while (deltaAngle > Math.PI) deltaAngle -= Math.PI * 2;
 
-                                if (deltaAngle < 0.0) hsBt = -hsBt;
-                                double newX_C = currentPoints[0].X + pix_b * (cosBeta * Math.Cos(angleBase) - hsBt * Math.Sin(angleBase));
-                                double newY_C = currentPoints[0].Y + pix_b * (cosBeta * Math.Sin(angleBase) + hsBt * Math.Cos(angleBase));
+                                if (deltaAngle < 0.0) sinBeta = -sinBeta;
+                                double newX_C = currentPoints[0].X + pix_b * (cosBeta * Math.Cos(angleBase) - sinBeta * Math.Sin(angleBase));
+                                double newY_C = currentPoints[0].Y + pix_b * (cosBeta * Math.Sin(angleBase) + sinBeta * Math.Cos(angleBase));
                                 currentPoints[2].X = newX_C;
                                 currentPoints[2].Y = newY_C;
                             }
@@ -386,10 +386,10 @@ namespace かんたん地積測量図ver1_08
                         if (dlg.ShowDialog() == DialogResult.OK)
                         {
                             try { File.WriteAllText(settingsPath, Path.GetDirectoryName(dlg.FileName)); } catch { }
-                            Image usr;
-                            try { usr = Image.FromFile(dlg.FileName); }
+                            Image image;
+                            try { image = Image.FromFile(dlg.FileName); }
                             catch (Exception ex) { MessageBox.Show($"画像の読み込み中にエラーが発生しました。\n詳細: {ex.Message}", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
-                            CustomImage imgObj = new CustomImage(clickPt, usr, dlg.FileName, usr.Width * 0.5, usr.Height * 0.5, 0f, trkOpacity.Value / 100f);
+                            CustomImage imgObj = new CustomImage(clickPt, image, dlg.FileName, image.Width * 0.5, image.Height * 0.5, 0f, trkOpacity.Value / 100f);
                             canvasObjects.Add(imgObj);
                             SaveStateForUndo(true);
                         }

@@ -36,7 +36,7 @@ namespace かんたん地積測量図ver1_08
 
         private bool isMouseLeftPressed = false;
 
-        // 範囲選択計算中の多重発火を防ぐブレーキ
+        // 回転・リサイズハンドルをドラッグ中
         private bool isHandlingTransform = false;
 
         // 画像リサイズ（範囲変更ハンドル）およびマウス操作用の状態変数
@@ -211,16 +211,16 @@ namespace かんたん地積測量図ver1_08
 
             cmbPresetScale.SelectedIndexChanged += (s, e) => {
                 double oldScale = scale;
-                double mToCm = 3.7795275590551185;
+                double pixelsPerMm = 3.7795275590551185;
                 switch (cmbPresetScale.SelectedIndex)
                 {
-                    case 0: scale = 10.0 * mToCm; break;
-                    case 1: scale = 5.0 * mToCm; break;
-                    case 2: scale = 4.0 * mToCm; break;
-                    case 3: scale = 10.0 / 3.0 * mToCm; break;
-                    case 4: scale = 2.0 * mToCm; break;
-                    case 5: scale = 5.0 / 3.0 * mToCm; break;
-                    default: scale = 4.0 * mToCm; break;
+                    case 0: scale = 10.0 * pixelsPerMm; break;
+                    case 1: scale = 5.0 * pixelsPerMm; break;
+                    case 2: scale = 4.0 * pixelsPerMm; break;
+                    case 3: scale = 10.0 / 3.0 * pixelsPerMm; break;
+                    case 4: scale = 2.0 * pixelsPerMm; break;
+                    case 5: scale = 5.0 / 3.0 * pixelsPerMm; break;
+                    default: scale = 4.0 * pixelsPerMm; break;
                 }
                 if (oldScale > 0 && oldScale != scale && canvasObjects.Count > 0)
                 {
