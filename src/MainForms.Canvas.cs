@@ -502,30 +502,30 @@ namespace かんたん地積測量図ver1_08
         }
 
         // 配列要素の安全な取得（範囲外・変換失敗時は既定値）
-        internal static string GetS(string[] arr, int i)
+        internal static string GetArrayString(string[] arr, int i)
         {
             return i < arr.Length ? arr[i] : null;
         }
 
-        internal static int GetI(string[] arr, int i, int def)
+        internal static int GetArrayInt(string[] arr, int i, int def)
         {
             int value;
             return (i < arr.Length && int.TryParse(arr[i], out value)) ? value : def;
         }
 
-        internal static double GetD(string[] arr, int i, double def)
+        internal static double GetArrayDouble(string[] arr, int i, double def)
         {
             double value;
             return (i < arr.Length && double.TryParse(arr[i], out value)) ? value : def;
         }
 
-        internal static float GetF(string[] arr, int i, float def)
+        internal static float GetArrayFloat(string[] arr, int i, float def)
         {
             float value;
             return (i < arr.Length && float.TryParse(arr[i], out value)) ? value : def;
         }
 
-        internal static bool GetB(string[] arr, int i, bool def)
+        internal static bool GetArrayBool(string[] arr, int i, bool def)
         {
             bool value;
             return (i < arr.Length && bool.TryParse(arr[i], out value)) ? value : def;

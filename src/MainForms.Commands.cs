@@ -120,59 +120,59 @@ namespace かんたん地積測量図ver1_08
 
                         if (p[0] == "CONFIG") 
                         { 
-                            scale = GetD(p, 1, scale); fontSize = GetF(p, 2, fontSize); 
-                            paperSizePixels = new Size(GetI(p, 3, paperSizePixels.Width), GetI(p, 4, paperSizePixels.Height)); 
-                            if (p.Length >= 6) showLayoutFrame = GetB(p, 5, false); 
+                            scale = GetArrayDouble(p, 1, scale); fontSize = GetArrayFloat(p, 2, fontSize); 
+                            paperSizePixels = new Size(GetArrayInt(p, 3, paperSizePixels.Width), GetArrayInt(p, 4, paperSizePixels.Height)); 
+                            if (p.Length >= 6) showLayoutFrame = GetArrayBool(p, 5, false); 
                             btnLayout.BackColor = showLayoutFrame ? Color.LightSkyBlue : Color.LightGoldenrodYellow;
                         }
                         else if (p[0] == "LINE") 
                         { 
-                            CustomLine cl = new CustomLine(new PointD(GetD(p, 1, 0), GetD(p, 2, 0)), new PointD(GetD(p, 3, 0), GetD(p, 4, 0)), (LineType)GetI(p, 5, 0), Color.FromArgb(GetI(p, 6, Color.Black.ToArgb())), GetI(p, 7, 2)) { GroupId = GetI(p, 8, -1), IsSanshaBoundary = GetB(p, 9, false) };
-                            if (p.Length >= 12) { cl.FillColor = Color.FromArgb(GetI(p, 10, 0)); cl.FillPattern = (FillType)GetI(p, 11, 0); }
-                            if (p.Length >= 13) { cl.FillOpacity = GetF(p, 12, 0.5f); }
+                            CustomLine cl = new CustomLine(new PointD(GetArrayDouble(p, 1, 0), GetArrayDouble(p, 2, 0)), new PointD(GetArrayDouble(p, 3, 0), GetArrayDouble(p, 4, 0)), (LineType)GetArrayInt(p, 5, 0), Color.FromArgb(GetArrayInt(p, 6, Color.Black.ToArgb())), GetArrayInt(p, 7, 2)) { GroupId = GetArrayInt(p, 8, -1), IsSanshaBoundary = GetArrayBool(p, 9, false) };
+                            if (p.Length >= 12) { cl.FillColor = Color.FromArgb(GetArrayInt(p, 10, 0)); cl.FillPattern = (FillType)GetArrayInt(p, 11, 0); }
+                            if (p.Length >= 13) { cl.FillOpacity = GetArrayFloat(p, 12, 0.5f); }
                             canvasObjects.Add(cl); 
                         }
                         else if (p[0] == "ELLIPSE") 
                         { 
-                            CustomEllipse el = new CustomEllipse(new PointD(GetD(p, 1, 0), GetD(p, 2, 0)), GetD(p, 3, 10), GetD(p, 4, 10)) { Angle = GetF(p, 5, 0f), LineColor = Color.FromArgb(GetI(p, 6, Color.Black.ToArgb())), Thickness = GetI(p, 7, 2), Style = (LineType)GetI(p, 8, 0), GroupId = GetI(p, 9, -1) };
-                            if (p.Length >= 12) { el.FillColor = Color.FromArgb(GetI(p, 10, 0)); el.FillPattern = (FillType)GetI(p, 11, 0); }
-                            if (p.Length >= 13) { el.FillOpacity = GetF(p, 12, 0.5f); }
+                            CustomEllipse el = new CustomEllipse(new PointD(GetArrayDouble(p, 1, 0), GetArrayDouble(p, 2, 0)), GetArrayDouble(p, 3, 10), GetArrayDouble(p, 4, 10)) { Angle = GetArrayFloat(p, 5, 0f), LineColor = Color.FromArgb(GetArrayInt(p, 6, Color.Black.ToArgb())), Thickness = GetArrayInt(p, 7, 2), Style = (LineType)GetArrayInt(p, 8, 0), GroupId = GetArrayInt(p, 9, -1) };
+                            if (p.Length >= 12) { el.FillColor = Color.FromArgb(GetArrayInt(p, 10, 0)); el.FillPattern = (FillType)GetArrayInt(p, 11, 0); }
+                            if (p.Length >= 13) { el.FillOpacity = GetArrayFloat(p, 12, 0.5f); }
                             canvasObjects.Add(el); 
                         }
                         else if (p[0] == "TEXT") 
                         { 
-                            float t_fs = GetF(p, 5, fontSize); if (t_fs <= 0) t_fs = fontSize; string esc = GetS(p, 3) ?? ""; string raw = esc.Replace("\\n", "\n"); 
-                            CustomText ct = new CustomText(new PointD(GetD(p, 1, 0), GetD(p, 2, 0)), raw, Color.FromArgb(GetI(p, 4, Color.Black.ToArgb())), t_fs, GetB(p, 6, false)) { Angle = GetF(p, 7, 0f), GroupId = GetI(p, 8, -1), IsSanshaDimension = GetB(p, 9, false) };
-                            if (p.Length >= 12) { ct.FillColor = Color.FromArgb(GetI(p, 10, 0)); ct.FillPattern = (FillType)GetI(p, 11, 0); }
-                            if (p.Length >= 13) { ct.FillOpacity = GetF(p, 12, 0.5f); }
+                            float t_fs = GetArrayFloat(p, 5, fontSize); if (t_fs <= 0) t_fs = fontSize; string esc = GetArrayString(p, 3) ?? ""; string raw = esc.Replace("\\n", "\n"); 
+                            CustomText ct = new CustomText(new PointD(GetArrayDouble(p, 1, 0), GetArrayDouble(p, 2, 0)), raw, Color.FromArgb(GetArrayInt(p, 4, Color.Black.ToArgb())), t_fs, GetArrayBool(p, 6, false)) { Angle = GetArrayFloat(p, 7, 0f), GroupId = GetArrayInt(p, 8, -1), IsSanshaDimension = GetArrayBool(p, 9, false) };
+                            if (p.Length >= 12) { ct.FillColor = Color.FromArgb(GetArrayInt(p, 10, 0)); ct.FillPattern = (FillType)GetArrayInt(p, 11, 0); }
+                            if (p.Length >= 13) { ct.FillOpacity = GetArrayFloat(p, 12, 0.5f); }
                             canvasObjects.Add(ct); 
                         }
                         else if (p[0] == "MARK") 
                         { 
-                            CustomBoundaryMark bm = new CustomBoundaryMark(new PointD(GetD(p, 1, 0), GetD(p, 2, 0))) { Size = GetD(p, 3, 3.5), Color = Color.FromArgb(GetI(p, 4, Color.Red.ToArgb())), GroupId = GetI(p, 5, -1) };
-                            if (p.Length >= 8) { bm.FillColor = Color.FromArgb(GetI(p, 6, 0)); bm.FillPattern = (FillType)GetI(p, 7, 0); }
-                            if (p.Length >= 9) { bm.FillOpacity = GetF(p, 8, 0.5f); }
+                            CustomBoundaryMark bm = new CustomBoundaryMark(new PointD(GetArrayDouble(p, 1, 0), GetArrayDouble(p, 2, 0))) { Size = GetArrayDouble(p, 3, 3.5), Color = Color.FromArgb(GetArrayInt(p, 4, Color.Red.ToArgb())), GroupId = GetArrayInt(p, 5, -1) };
+                            if (p.Length >= 8) { bm.FillColor = Color.FromArgb(GetArrayInt(p, 6, 0)); bm.FillPattern = (FillType)GetArrayInt(p, 7, 0); }
+                            if (p.Length >= 9) { bm.FillOpacity = GetArrayFloat(p, 8, 0.5f); }
                             canvasObjects.Add(bm); 
                         }
                         else if (p[0] == "SLOPE")
                         {
-                            CustomSlope cs = new CustomSlope(new PointD(GetD(p, 1, 0), GetD(p, 2, 0)), new PointD(GetD(p, 3, 0), GetD(p, 4, 0))) { LineColor = Color.FromArgb(GetI(p, 5, Color.Black.ToArgb())), Thickness = GetI(p, 6, 1), SymbolScale = GetD(p, 7, 1.0), GroupId = GetI(p, 8, -1) };
-                            if (p.Length >= 11) { cs.FillColor = Color.FromArgb(GetI(p, 9, 0)); cs.FillPattern = (FillType)GetI(p, 10, 0); }
-                            if (p.Length >= 12) { cs.FillOpacity = GetF(p, 11, 0.5f); }
+                            CustomSlope cs = new CustomSlope(new PointD(GetArrayDouble(p, 1, 0), GetArrayDouble(p, 2, 0)), new PointD(GetArrayDouble(p, 3, 0), GetArrayDouble(p, 4, 0))) { LineColor = Color.FromArgb(GetArrayInt(p, 5, Color.Black.ToArgb())), Thickness = GetArrayInt(p, 6, 1), SymbolScale = GetArrayDouble(p, 7, 1.0), GroupId = GetArrayInt(p, 8, -1) };
+                            if (p.Length >= 11) { cs.FillColor = Color.FromArgb(GetArrayInt(p, 9, 0)); cs.FillPattern = (FillType)GetArrayInt(p, 10, 0); }
+                            if (p.Length >= 12) { cs.FillOpacity = GetArrayFloat(p, 11, 0.5f); }
                             canvasObjects.Add(cs);
                         }
                         else if (p[0] == "IMAGE" || p[0] == "IMAGE_B64") 
                             { 
-                                double lx = GetD(p, 1, 0), ly = GetD(p, 2, 0); double lw = 100, lh = 100; float lan = 0, lop = 1.0f; int lgid = -1; 
+                                double lx = GetArrayDouble(p, 1, 0), ly = GetArrayDouble(p, 2, 0); double lw = 100, lh = 100; float lan = 0, lop = 1.0f; int lgid = -1; 
                                 Image lImgObj = null; string actualPath = ""; 
                                 if (p[0] == "IMAGE") 
                                 {
-                                    actualPath = GetS(p, 3) ?? ""; lw = GetD(p, 4, 100); lh = GetD(p, 5, 100); lan = GetF(p, 6, 0f); lop = GetF(p, 7, 1.0f); lgid = GetI(p, 8, -1);
+                                    actualPath = GetArrayString(p, 3) ?? ""; lw = GetArrayDouble(p, 4, 100); lh = GetArrayDouble(p, 5, 100); lan = GetArrayFloat(p, 6, 0f); lop = GetArrayFloat(p, 7, 1.0f); lgid = GetArrayInt(p, 8, -1);
                                     if (File.Exists(actualPath)) { try { lImgObj = Image.FromFile(actualPath); } catch { } }
                                 } 
                                 else // IMAGE_B64
                                 { 
-                                    lw = GetD(p, 3, 100); lh = GetD(p, 4, 100); lan = GetF(p, 5, 0f); lop = GetF(p, 6, 1.0f); lgid = GetI(p, 7, -1); actualPath = "internal_rasterized"; string b64 = GetS(p, 8); 
+                                    lw = GetArrayDouble(p, 3, 100); lh = GetArrayDouble(p, 4, 100); lan = GetArrayFloat(p, 5, 0f); lop = GetArrayFloat(p, 6, 1.0f); lgid = GetArrayInt(p, 7, -1); actualPath = "internal_rasterized"; string b64 = GetArrayString(p, 8); 
                                     if (b64 != null) 
                                     { 
                                         try 
@@ -189,16 +189,16 @@ namespace かんたん地積測量図ver1_08
                                 } 
                                 if (lImgObj == null) { Bitmap d = new Bitmap(120, 120); using (Graphics dg = Graphics.FromImage(d)) { dg.Clear(Color.Gainsboro); using (var f = new Font("MS UI Gothic", 9)) dg.DrawString("読込失敗", f, Brushes.Red, 5, 50); } lImgObj = d; } 
                                 CustomImage loadedImg = new CustomImage(new PointD(lx, ly), lImgObj, actualPath, lw, lh, lan, lop) { GroupId = lgid }; 
-                                if(p[0] == "IMAGE" && p.Length >= 11) { loadedImg.FillColor = Color.FromArgb(GetI(p, 9, 0)); loadedImg.FillPattern = (FillType)GetI(p, 10, 0); } 
-                                if(p[0] == "IMAGE" && p.Length >= 12) { loadedImg.FillOpacity = GetF(p, 11, 0.5f); } 
-                                if(p[0] == "IMAGE_B64" && p.Length >= 11) { loadedImg.FillColor = Color.FromArgb(GetI(p, 9, 0)); loadedImg.FillPattern = (FillType)GetI(p, 10, 0); } 
-                                if(p[0] == "IMAGE_B64" && p.Length >= 12) { loadedImg.FillOpacity = GetF(p, 11, 0.5f); } 
+                                if(p[0] == "IMAGE" && p.Length >= 11) { loadedImg.FillColor = Color.FromArgb(GetArrayInt(p, 9, 0)); loadedImg.FillPattern = (FillType)GetArrayInt(p, 10, 0); } 
+                                if(p[0] == "IMAGE" && p.Length >= 12) { loadedImg.FillOpacity = GetArrayFloat(p, 11, 0.5f); } 
+                                if(p[0] == "IMAGE_B64" && p.Length >= 11) { loadedImg.FillColor = Color.FromArgb(GetArrayInt(p, 9, 0)); loadedImg.FillPattern = (FillType)GetArrayInt(p, 10, 0); } 
+                                if(p[0] == "IMAGE_B64" && p.Length >= 12) { loadedImg.FillOpacity = GetArrayFloat(p, 11, 0.5f); } 
                                 canvasObjects.Add(loadedImg); 
                             }
-                            else if (p[0] == "TABLE_START") { currentTableLoad = new SanshaTableObject(new PointD(GetD(p, 1, 0), GetD(p, 2, 0))) { Width = GetD(p, 3, 280), Height = GetD(p, 4, 0), TotalAreaText = GetS(p, 5) ?? "0.00", GroupId = GetI(p, 6, -1) }; if(p.Length >= 9) { currentTableLoad.FillColor = Color.FromArgb(GetI(p, 7, 0)); currentTableLoad.FillPattern = (FillType)GetI(p, 8, 0); } if(p.Length >= 10) { currentTableLoad.FillOpacity = GetF(p, 9, 0.5f); } }
-                            else if (p[0] == "TABLE_ROW" && currentTableLoad != null) currentTableLoad.Rows.Add(new string[] { GetS(p, 1) ?? "", GetS(p, 2) ?? "", GetS(p, 3) ?? "", GetS(p, 4) ?? "" });
+                            else if (p[0] == "TABLE_START") { currentTableLoad = new SanshaTableObject(new PointD(GetArrayDouble(p, 1, 0), GetArrayDouble(p, 2, 0))) { Width = GetArrayDouble(p, 3, 280), Height = GetArrayDouble(p, 4, 0), TotalAreaText = GetArrayString(p, 5) ?? "0.00", GroupId = GetArrayInt(p, 6, -1) }; if(p.Length >= 9) { currentTableLoad.FillColor = Color.FromArgb(GetArrayInt(p, 7, 0)); currentTableLoad.FillPattern = (FillType)GetArrayInt(p, 8, 0); } if(p.Length >= 10) { currentTableLoad.FillOpacity = GetArrayFloat(p, 9, 0.5f); } }
+                            else if (p[0] == "TABLE_ROW" && currentTableLoad != null) currentTableLoad.Rows.Add(new string[] { GetArrayString(p, 1) ?? "", GetArrayString(p, 2) ?? "", GetArrayString(p, 3) ?? "", GetArrayString(p, 4) ?? "" });
                             else if (p[0] == "TABLE_END" && currentTableLoad != null) { canvasObjects.Add(currentTableLoad); currentTableLoad = null; }
-                            else if (p[0] == "SANSHAHIST") sanshaHistory.Add(new SanshaTriangleData { Name = GetS(p, 1) ?? "", BaseLen = GetD(p, 2, 0), HeightLen = GetD(p, 3, 0), Area = GetD(p, 4, 0) });
+                            else if (p[0] == "SANSHAHIST") sanshaHistory.Add(new SanshaTriangleData { Name = GetArrayString(p, 1) ?? "", BaseLen = GetArrayDouble(p, 2, 0), HeightLen = GetArrayDouble(p, 3, 0), Area = GetArrayDouble(p, 4, 0) });
                         }
 
                         double pixelsPerMm = 3.7795275590551185; 
