@@ -201,7 +201,6 @@ namespace かんたん地積測量図ver1_08
                             else if (p[0] == "SANSHAHIST") sanshaHistory.Add(new SanshaTriangleData { Name = GetArrayString(p, 1) ?? "", BaseLen = GetArrayDouble(p, 2, 0), HeightLen = GetArrayDouble(p, 3, 0), Area = GetArrayDouble(p, 4, 0) });
                         }
 
-                        double pixelsPerMm = 3.7795275590551185; 
                         if (Math.Abs(scale - (10.0 * pixelsPerMm)) < 0.1) cmbPresetScale.SelectedIndex = 0;
                         else if (Math.Abs(scale - (5.0 * pixelsPerMm)) < 0.1) cmbPresetScale.SelectedIndex = 1;
                         else if (Math.Abs(scale - (4.0 * pixelsPerMm)) < 0.1) cmbPresetScale.SelectedIndex = 2;

@@ -61,7 +61,9 @@ namespace かんたん地積測量図ver1_08
         private bool isDrawingLineRealtime = false;
         private PointD lineCurrentPoint = null;
 
-        private double scale = 4.0 * 3.7795275590551185;
+        // 用紙上の 1mm のピクセル数 (96dpi)
+        private const double pixelsPerMm = 3.7795275590551185;
+        private double scale = 4.0 * pixelsPerMm;
         private float fontSize = 9f;
 
         private Color currentLineColor = Color.Black;
@@ -211,7 +213,6 @@ namespace かんたん地積測量図ver1_08
 
             cmbPresetScale.SelectedIndexChanged += (s, e) => {
                 double oldScale = scale;
-                double pixelsPerMm = 3.7795275590551185;
                 switch (cmbPresetScale.SelectedIndex)
                 {
                     case 0: scale = 10.0 * pixelsPerMm; break;
